@@ -42,10 +42,10 @@ for (int block = 0; block < 80; block++)
             });
         }
         processor.AppendSamples(channels[c], samples, new SampleTime(block * BlockSize), new SampleTime((block + 1) * BlockSize));
-        // Each block completes a window; its analysis runs on the thread pool and must finish
-        // before the next block arrives.
-        SpinWait.SpinUntil(() => processor.mData[names[c]].currentBuffer.Count == 0);
     }
+    // Blocks arrive in real time, as from a device; each window's analysis runs on the thread pool
+    // meanwhile.
+    Thread.Sleep(125);
 }
 
 foreach (string name in names)

@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using LanlaBex;
@@ -37,23 +39,35 @@ public class SignalQualityTests
         return samples;
     }
 
+    // Block b of blocks of the given length, cut from a ramp whose value is the sample's index.
+    static float[] Ramp(int b, int length) => Enumerable.Range(b * length, length).Select(n => (float)n).ToArray();
+
+    // The windows that a channel has analysed and still holds; each analysis files its window at
+    // the end of one of these lists.
+    static List<SignalQualityProcessing.MiteTra.SQBuffer>[] Filed(SignalQualityProcessing.MiteTra channel)
+    {
+        lock (channel) return new[] { channel.historyBuffers.ToList(), channel.lineNoiseBuffers.ToList(), channel.motionArtifactBuffers.ToList() };
+    }
+
     // Feeds count blocks stamped from zero, letting each window's analysis finish before the next block.
     static void Stream(SignalQualityProcessing processor, SignalQualityProcessing.SQ_AnalogInputBlockChannel chan, Func<long, double> signal, int count)
     {
         for (int b = 0; b < count; b++)
         {
+            var before = processor.mData.TryGetValue(chan.aibc_chan, out var channel) ? Filed(channel).Select(l => l.LastOrDefault()).ToList() : new() { null, null, null };
             processor.AppendSamples(chan, Samples(signal, b), new SampleTime((long)b * Block), new SampleTime((long)(b + 1) * Block));
-            Assert.True(SpinWait.SpinUntil(() => processor.mData[chan.aibc_chan].currentBuffer.Count == 0, 10000));
+            Assert.True(SpinWait.SpinUntil(() => !Filed(processor.mData[chan.aibc_chan]).Select(l => l.LastOrDefault()).SequenceEqual(before), 10000));
         }
     }
 
+    static readonly FieldInfo currentBuffer = typeof(MiteTra).GetField("currentBuffer", BindingFlags.NonPublic | BindingFlags.Instance);
+
     static void Stream(MiteTra processor, Func<long, double> signal, int count)
     {
-        var currentBuffer = typeof(MiteTra).GetField("currentBuffer", BindingFlags.NonPublic | BindingFlags.Instance);
         for (int b = 0; b < count; b++)
         {
             processor.AppendValues(Samples(signal, b), Fs, 5, -5, new SampleTime((long)b * Block), new SampleTime((long)(b + 1) * Block));
-            Assert.True(SpinWait.SpinUntil(() => ((List<float>)currentBuffer.GetValue(processor)).Count == 0, 10000));
+            Assert.True(SpinWait.SpinUntil(() => { lock (processor) return ((List<float>)currentBuffer.GetValue(processor)).Count == 0; }, 10000));
         }
     }
 
@@ -69,6 +83,20 @@ public class SignalQualityTests
         Assert.True(processor.PercentBaselineComplete("clean") > 0);
         Assert.Equal(3, processor.PercentHistoryComplete("clean"));
         Assert.False(processor.HasLineScore("clean") || processor.HasClipping("clean") || processor.HasMotionArtifact("clean"));
+
+        // Blocks of one and a half windows, fed without waiting through both entry points: each
+        // sample of a ramp lands in exactly one window of 250.
+        var ramp = Channel("ramp", range: 1e5);
+        for (int b = 0; b < 20; b++)
+        {
+            var (t1, t2) = (new SampleTime(b * 375), new SampleTime((b + 1) * 375));
+            if (b % 2 == 0) processor.AppendSamples(ramp, Ramp(b, 375), t1, t2);
+            else processor.mData["ramp"].AppendValues(Ramp(b, 375), ramp, t1, t2);
+        }
+        Assert.True(SpinWait.SpinUntil(() => Filed(processor.mData["ramp"]).Sum(l => l.Count) >= 30, 10000));
+        var windows = Filed(processor.mData["ramp"]).SelectMany(l => l).ToList();
+        Assert.Equal(30, windows.Count);
+        Assert.All(windows, w => Assert.Equal(Block - 1, w.pkpk));
     }
 
     [Fact]
@@ -139,6 +167,23 @@ public class SignalQualityTests
         Assert.True(clean.SNR > 1);
         Assert.True(clean.NoiseBaseline > 0);
         Assert.True(hum.LineScore > 5);
+
+        // Blocks of one and a half chunks, fed while earlier chunks are analysed: each sample of a
+        // ramp lands in exactly one chunk of at least 250, or waits for the next.
+        var ramp = new MiteTra();
+        for (int b = 0; b < 20; b++)
+        {
+            ramp.AppendValues(Ramp(b, 375), Fs, 1e5, -1e5, new SampleTime(b * 375), new SampleTime((b + 1) * 375));
+            Thread.Sleep(1);
+        }
+        Assert.True(SpinWait.SpinUntil(() => { lock (ramp) return ((List<float>)currentBuffer.GetValue(ramp)).Count < Block; }, 10000));
+        lock (ramp)
+        {
+            var history = (IEnumerable)typeof(MiteTra).GetField("historyBuffers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ramp);
+            var lengths = history.Cast<object>().Select(c => (float)c.GetType().GetField("pkpk").GetValue(c) + 1).ToList();
+            Assert.All(lengths, length => Assert.True(length >= Block));
+            Assert.Equal(20 * 375, lengths.Sum() + ((List<float>)currentBuffer.GetValue(ramp)).Count);
+        }
     }
 
     [Fact]

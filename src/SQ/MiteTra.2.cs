@@ -81,7 +81,7 @@ namespace SQ
                 if( SNR < 1.2 ) return 0.0f;
                 var baseline_bufs = historyBuffers.Where( x => x.bufferType == EBufferType.Baseline );
 
-                return (float)( baseline_bufs.Sum( x => x.ac_rms * x.decay ) / baseline_bufs.Sum( x => x.decay ) );
+                lock( this ) return (float)( baseline_bufs.Sum( x => x.ac_rms * x.decay ) / baseline_bufs.Sum( x => x.decay ) );
             }
         }
 
@@ -89,20 +89,24 @@ namespace SQ
         {
             get
             {
-                if( lineNoiseBuffers.Count == 0 ) return 0.0f;
+                // Read under the instance lock, as a pool thread may be filing a chunk.
+                lock( this )
+                {
+                    if( lineNoiseBuffers.Count == 0 ) return 0.0f;
 
-                double score = 0;
+                    double score = 0;
 
-                var lineNoises = lineNoiseBuffers.Where( x => x.bufferType == EBufferType.LineNoise );
+                    var lineNoises = lineNoiseBuffers.Where( x => x.bufferType == EBufferType.LineNoise );
 
-                if( lineNoises.Count() > 0 )
-                    score += 10.0 * lineNoises.Sum( x => x.line_level * x.decay ) / lineNoises.Sum( x => x.decay );
+                    if( lineNoises.Count() > 0 )
+                        score += 10.0 * lineNoises.Sum( x => x.line_level * x.decay ) / lineNoises.Sum( x => x.decay );
 
-                // Each clipped buffer adds its current decay, so one fresh clip adds 1 point. The
-                // total is clamped to 10 alongside the weighted line level, which is scaled by 10.
-                score += lineNoiseBuffers.Where( x => x.bufferType == EBufferType.Clipped ).Sum( x => x.decay );
+                    // Each clipped buffer adds its current decay, so one fresh clip adds 1 point. The
+                    // total is clamped to 10 alongside the weighted line level, which is scaled by 10.
+                    score += lineNoiseBuffers.Where( x => x.bufferType == EBufferType.Clipped ).Sum( x => x.decay );
 
-                return (float)SQUtilities.SQUtilities.Clamp( score, 0.0, 10.0 );
+                    return (float)SQUtilities.SQUtilities.Clamp( score, 0.0, 10.0 );
+                }
             }
         }
 
@@ -130,7 +134,7 @@ namespace SQ
                         // Samples earlier than t1 are not in this block. A value's index in the
                         // block is its offset from t1.
                         if( (long)( t - t1 ) < 0 ) continue;
-                        rtrn = rtrn || Append( values[(long)( t - t1 )], Fs );
+                        rtrn = Append( values[(long)( t - t1 )], Fs ) || rtrn;
                     }
 
                     // Time advances to t2 only when the block was read without an exception.
@@ -144,11 +148,11 @@ namespace SQ
 
         private bool Append( float p, double Fs )
         {
-            currentBuffer.Add( p );
+            lock( this ) currentBuffer.Add( p );
 
-            // A chunk holds BUFFER_SIZE * Fs samples, for example 125 samples at 1 kHz. Processing
-            // runs on the thread pool under the instance lock, and the buffer is cleared only
-            // after it has been analysed.
+            // A chunk holds at least BUFFER_SIZE * Fs samples, for example 125 samples at 1 kHz:
+            // those added until a work item copies and clears the buffer. Processing runs on the
+            // thread pool under the instance lock, which also guards adding samples.
             if( currentBuffer.Count >= BUFFER_SIZE * Fs )
             {
                 ThreadPool.QueueUserWorkItem( o =>
@@ -156,7 +160,6 @@ namespace SQ
                     lock( this )
                     {
                         CompleteCurrentBuffer( Fs );
-                        currentBuffer.Clear();
                     }
                 } );
                 return true;
@@ -238,10 +241,11 @@ namespace SQ
 
             lock( this )
             {
-                if( currentBuffer.Count == 0 ) return;
+                if( currentBuffer.Count < BUFFER_SIZE * Fs ) return;
 
                 buff = new float[currentBuffer.Count];
                 currentBuffer.CopyTo( buff );
+                currentBuffer.Clear();
             }
 
             float ac_rms, ac_var, dc, max, min;

@@ -15,16 +15,18 @@ namespace SQ
         public Dictionary<object, MiteTra> mData = new Dictionary<object, MiteTra>();
         public void AppendSamples(SQ_AnalogInputBlockChannel chan,float[] p, SampleTime t1, SampleTime t2)
         {
+            MiteTra processor;
             lock (this)
             {
-                // The lock only guards creation of the per-channel processor; the processor's own
+                // The lock only guards creation and lookup of the per-channel processor; its own
                 // AppendSamples runs outside it.
                 if (!mData.ContainsKey(chan.aibc_chan))
                 {
                     mData.Add(chan.aibc_chan, new MiteTra(chan));
                 }
+                processor = this.mData[chan.aibc_chan];
             }
-            this.mData[chan.aibc_chan].AppendSamples(p, t1, t2);
+            processor.AppendSamples(p, t1, t2);
         }
         public float LineScore(object chan)
         {
@@ -182,8 +184,8 @@ namespace SQ
                 /// <summary>
                 /// Builds one analysed window: copies the samples to double, derives line-noise
                 /// ratios and spectral peak and median frequencies, and starts with weight 1. It is
-                /// labelled LineNoise only when a line ratio exceeds its limit; otherwise the
-                /// caller classifies it.
+                /// labelled LineNoise only when the 45 to 65 Hz ratio, or on a trigno channel the
+                /// 75 Hz multiples ratio, exceeds its limit; otherwise the caller classifies it.
                 /// </summary>
                 public SQBuffer(float[] data, float ac_rms, float pkpk, SampleTime timestamp, double fs,bool isTrigno)
                 {
@@ -200,7 +202,7 @@ namespace SQ
                     spectrumPeakLoc = spectrumPeak;
                     spectrumMedLoc = spectrumMed;
                     decay = 1.0;
-                    if (line_level > LINE_NOISE_MAX || line_level_Trigno > LINE_NOISE_TRIGNO_MAX)
+                    if (line_level > LINE_NOISE_MAX || (isTrigno && line_level_Trigno > LINE_NOISE_TRIGNO_MAX))
                     {
                         bufferType = EBufferType.LineNoise;
 
@@ -403,9 +405,7 @@ namespace SQ
                         {
                             if (((long)(t - t1)) >= 0)
                             {
-                                // The || short-circuits, so after the first Append that completes
-                                // a window, later samples in this block are not appended at all.
-                                finalRes = finalRes || Append(values[(long)(t - t1)], Fs);
+                                finalRes = Append(values[(long)(t - t1)], Fs) || finalRes;
                             }
                         }
                         mCurrentTime = t2;
@@ -440,7 +440,7 @@ namespace SQ
                         {
                             if (((long)(t - t1)) >= 0)
                             {
-                                finalRes = finalRes || Append(values[(long)(t - t1)], chan.PerChannelSampleRate);
+                                finalRes = Append(values[(long)(t - t1)], chan.PerChannelSampleRate) || finalRes;
                             }
 
                         }
@@ -471,9 +471,15 @@ namespace SQ
 
                 if (currentBuffer.Count >= (BUFFER_SIZE * Fs))
                 {
-                    // The window is copied so that analysis works on a fixed snapshot while new
-                    // samples keep arriving in currentBuffer.
-                    List<float> buffCopy = currentBuffer.ToList();
+                    // The window is copied and the shared buffer cleared under the lock used for
+                    // adding samples, so analysis works on a fixed snapshot while new samples start
+                    // the next window.
+                    List<float> buffCopy;
+                    lock (_syncLock)
+                    {
+                        buffCopy = currentBuffer.ToList();
+                        currentBuffer.Clear();
+                    }
                     WaitCallback thread = new WaitCallback(o =>
                    {
                        // Locking on the processor serialises window analyses, so history lists and
@@ -481,12 +487,6 @@ namespace SQ
                        lock (this)
                        {
                            CompleteCurrentBuffer(Fs, buffCopy);
-                           lock (_syncLock)
-                           {
-                               // The shared buffer is cleared only after analysis finishes, under
-                               // the same lock used for adding samples.
-                               currentBuffer.Clear();
-                           }
                        }
                    });
                     ThreadPool.QueueUserWorkItem(thread);

@@ -262,14 +262,14 @@ namespace SQ
             {
                 // Clipping means the peak is within 1% of the input range of an edge. For a
                 // -10..10 range, a max of 9.85 or higher counts.
-                double? lowOff = Math.Abs( max - RangeMax.Value ) / (RangeMax - RangeMin);
-                if( lowOff < 0.01 )
+                double? maxDist = Math.Abs( max - RangeMax.Value ) / (RangeMax - RangeMin);
+                if( maxDist < 0.01 )
                     clipped = true;
                 else
                 {
-                    double? upOff = Math.Abs( min - RangeMin.Value ) / ( RangeMax - RangeMin );
+                    double? minDist = Math.Abs( min - RangeMin.Value ) / ( RangeMax - RangeMin );
 
-                    if( upOff < 0.01 )
+                    if( minDist < 0.01 )
                         clipped = true;
                 }
             }

@@ -236,7 +236,7 @@ namespace SQ
                     line_level = line_60Hz / specSum;
 
 
-                    double line_90Hz_multiples = 0.0;
+                    double line_75Hz_multiples = 0.0;
                     // Sums 10 Hz wide bands centred on 75, 150, ... 900 Hz (lines 1 to 12). Bands
                     // past the end of the spectrum are skipped by the bounds check, so a low
                     // sample rate simply contributes fewer bands.
@@ -247,12 +247,12 @@ namespace SQ
                         {
                             if (i < (spectrum.Length - 1))
                             {
-                                line_90Hz_multiples += spectrum[i];
+                                line_75Hz_multiples += spectrum[i];
                             }
 
                         }
                     }
-                    line_level_Trigno = line_90Hz_multiples / specSum;
+                    line_level_Trigno = line_75Hz_multiples / specSum;
                     if (isTrigno)
                     {
                         // line_level_tot takes the larger of the two ratios only for channels
@@ -273,13 +273,13 @@ namespace SQ
 
                     double peakVal;
                     double medVal;
-                    double btemp;
+                    double halfPower;
 
                     peakVal = 0.0;
                     medVal = 0.0;
                     // Half of the (possibly line-reduced) total power; the running sum reaching
                     // this value gives the median frequency.
-                    btemp = specSum / 2;
+                    halfPower = specSum / 2;
                     spectrumPeak = 0;
                     spectrumMed = 0;
                     for (int i = 0; i < spectrum.Length; i++)
@@ -301,8 +301,8 @@ namespace SQ
                                 spectrumPeak = dfreq * i;
                             }
                             // The median frequency is the first bin at which the cumulative power
-                            // exceeds half the total; it stops advancing once medVal passes btemp.
-                            if (medVal <= btemp)
+                            // exceeds half the total; it stops advancing once medVal passes halfPower.
+                            if (medVal <= halfPower)
                             {
                                 medVal += tval;
                                 spectrumMed = dfreq * i;

@@ -133,8 +133,8 @@ namespace SQ
                     {
                         // Samples earlier than t1 are not in this block. A value's index in the
                         // block is its offset from t1.
-                        if( (long)( t - t1 ) < 0 ) continue;
-                        rtrn = Append( values[(long)( t - t1 )], Fs ) || rtrn;
+                        if( t - t1 < 0 ) continue;
+                        rtrn = Append( values[t - t1], Fs ) || rtrn;
                     }
 
                     // Time advances to t2 only when the block was read without an exception.
@@ -300,7 +300,7 @@ namespace SQ
             {
                 // Age is counted in sample ticks, one per sample appended. 20 * Fs is therefore 20
                 // seconds of history; line-noise buffers expire after 5 seconds.
-                if( (double)(mCurrentTime - historyBuffers[i].timestamp) > 20.0*Fs )
+                if( mCurrentTime - historyBuffers[i].timestamp > 20.0*Fs )
                 {
                     historyBuffers.RemoveAt( i );
                     i--;
@@ -316,7 +316,7 @@ namespace SQ
 
             for( i = 0; i < lineNoiseBuffers.Count; i++ )
             {
-                if( (double)(mCurrentTime - lineNoiseBuffers[i].timestamp) > 5.0 * Fs )
+                if( mCurrentTime - lineNoiseBuffers[i].timestamp > 5.0 * Fs )
                 {
                     lineNoiseBuffers.RemoveAt( i );
                     i--;

@@ -194,13 +194,9 @@ namespace SQ
                     this.timestamp = timestamp;
                     this.fs = fs;
                     bufferType = EBufferType.Indeterminate;
-                    double spectrumPeak;
-                    double spectrumMed;
                     double[] buffer = new double[data.Length];
                     for (int i = 0; i < data.Length; i++) buffer[i] = data[i];
-                    CalculateHarmonicsCharacteristics(buffer, fs, out line_level, out line_level_Trigno, out line_level_tot, out spectrumPeak, out spectrumMed,isTrigno);
-                    spectrumPeakLoc = spectrumPeak;
-                    spectrumMedLoc = spectrumMed;
+                    CalculateHarmonicsCharacteristics(buffer, fs, out line_level, out line_level_Trigno, out line_level_tot, out spectrumPeakLoc, out spectrumMedLoc,isTrigno);
                     decay = 1.0;
                     if (line_level > LINE_NOISE_MAX || (isTrigno && line_level_Trigno > LINE_NOISE_TRIGNO_MAX))
                     {
@@ -403,9 +399,9 @@ namespace SQ
                         // that block.
                         for (SampleTime t = mCurrentTime; t < t2; t += SampleTime.One)
                         {
-                            if (((long)(t - t1)) >= 0)
+                            if (t - t1 >= 0)
                             {
-                                finalRes = Append(values[(long)(t - t1)], Fs) || finalRes;
+                                finalRes = Append(values[t - t1], Fs) || finalRes;
                             }
                         }
                         mCurrentTime = t2;
@@ -438,9 +434,9 @@ namespace SQ
                         bool finalRes = false;
                         for (SampleTime t = mCurrentTime; t < t2; t += SampleTime.One)
                         {
-                            if (((long)(t - t1)) >= 0)
+                            if (t - t1 >= 0)
                             {
-                                finalRes = Append(values[(long)(t - t1)], chan.PerChannelSampleRate) || finalRes;
+                                finalRes = Append(values[t - t1], chan.PerChannelSampleRate) || finalRes;
                             }
 
                         }
@@ -480,7 +476,7 @@ namespace SQ
                         buffCopy = currentBuffer.ToList();
                         currentBuffer.Clear();
                     }
-                    WaitCallback thread = new WaitCallback(o =>
+                    ThreadPool.QueueUserWorkItem(o =>
                    {
                        // Locking on the processor serialises window analyses, so history lists and
                        // estimates are updated one window at a time.
@@ -489,7 +485,6 @@ namespace SQ
                            CompleteCurrentBuffer(Fs, buffCopy);
                        }
                    });
-                    ThreadPool.QueueUserWorkItem(thread);
 
 
 
